@@ -91,12 +91,12 @@ void *OpenProcess(uint32_t access, int inherit, int id)
 int QueryFullProcessImageName(void *handle, int flags, uint16_t *text, int *size)
 {
     char link[64], path[4096];
+    if (*size <= 0) return 0;
     snprintf(link, sizeof link, "/proc/%d/exe", (int)(intptr_t)handle);
     ssize_t length = readlink(link, path, sizeof path - 1);
     if (length < 0) return 0;
     path[length] = 0;
     int cut;
-    if (*size <= 0) return 0;
     int written = utf16(path, text, *size, &cut);
     if (cut) return 0;
     *size = written;

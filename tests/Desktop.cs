@@ -35,7 +35,10 @@ public sealed class Desktop : IDisposable
         string path = Path.Combine(Folder, name);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         if (!File.Exists(path)) File.Copy("/bin/sleep", path);
-        return Start(path, "60");
+        Process process = Start(path, "60");
+        // Lets the copy get going, and gives the next one a later start time.
+        Thread.Sleep(300);
+        return process;
     }
 
     /// <summary>Writes the desktop file, one window a line: handle pid flags class.</summary>
@@ -89,7 +92,6 @@ public sealed class Desktop : IDisposable
         info.EnvironmentVariables["STUB_DESKTOP"] = Path.Combine(Folder, "desktop");
         Process process = Process.Start(info);
         started.Add(process);
-        Thread.Sleep(300);
         return process;
     }
 
