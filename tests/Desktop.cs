@@ -60,8 +60,7 @@ public sealed class Desktop : IDisposable
     public Process Run(string program)
     {
         string build = AppDomain.CurrentDomain.BaseDirectory.Substring(Path.Combine(Root, "tests").Length).Trim('/');
-        string part = program == "AppCatalog" ? "001_part" : "002_part";
-        Process process = Start("mono", Path.Combine(Root, part, build, program + ".exe"));
+        Process process = Start("mono", Path.Combine(Root, program, build, program + ".exe"));
         process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
         process.BeginOutputReadLine();
         return process;
