@@ -16,13 +16,13 @@ class ProcessWatch {
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr window, StringBuilder text, int size);
     [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr window, out uint id);
     static bool Matches(int pid, string expected) {
-        IntPtr p = OpenProcess(0x1000, false, pid);
+        IntPtr handle = OpenProcess(0x1000, false, pid);
         try {
-            if (p == IntPtr.Zero) return false;
-            int r = 32768;
-            StringBuilder w = new StringBuilder(r);
-            return QueryFullProcessImageName(p, 0, w, ref r) && string.Equals(w.ToString(), expected, StringComparison.OrdinalIgnoreCase);
-        } finally { if (p != IntPtr.Zero) CloseHandle(p); }
+            if (handle == IntPtr.Zero) return false;
+            int size = 32768;
+            StringBuilder filename = new StringBuilder(size);
+            return QueryFullProcessImageName(handle, 0, filename, ref size) && string.Equals(filename.ToString(), expected, StringComparison.OrdinalIgnoreCase);
+        } finally { if (handle != IntPtr.Zero) CloseHandle(handle); }
     }
     public class Rule {
         public string id { get; set; }
@@ -123,19 +123,19 @@ class ProcessWatch {
                     var live = new HashSet<int>();
                     foreach (var rule in cfg.rules) {
                         foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(rule.path))) using (p) {
-                            IntPtr h = OpenProcess(0x1000, false, p.Id);
+                            IntPtr handle = OpenProcess(0x1000, false, p.Id);
                             try {
                                 try {
                                     // Only a process that can't be opened and is still running
                                     // makes the scan unknown. One that exited after enumeration is
                                     // simply skipped.
-                                    if (h == IntPtr.Zero) { if (!p.HasExited) unknown = true; continue; }
-                                    int n = 32768;
-                                    StringBuilder b = new StringBuilder(n);
-                                    if (!QueryFullProcessImageName(h, 0, b, ref n)) { if (!p.HasExited) unknown = true; continue; }
+                                    if (handle == IntPtr.Zero) { if (!p.HasExited) unknown = true; continue; }
+                                    int size = 32768;
+                                    StringBuilder filename = new StringBuilder(size);
+                                    if (!QueryFullProcessImageName(handle, 0, filename, ref size)) { if (!p.HasExited) unknown = true; continue; }
                                     // The lookup is by file name only. The full path comparison
                                     // rejects same-named executables in other folders.
-                                    if (!string.Equals(b.ToString(), rule.path, StringComparison.OrdinalIgnoreCase)) continue;
+                                    if (!string.Equals(filename.ToString(), rule.path, StringComparison.OrdinalIgnoreCase)) continue;
                                     long started;
                                     try { started = p.StartTime.ToUniversalTime().Ticks; }
                                     catch { if (!seen.TryGetValue(p.Id, out started)) started = DateTime.UtcNow.Ticks; }
@@ -149,7 +149,7 @@ class ProcessWatch {
                                     // newest start time.
                                     if (!best.ContainsKey(rule.id) || best[rule.id] < started) best[rule.id] = started;
                                 } catch { try { if (!p.HasExited) unknown = true; } catch {} }
-                            } finally { if (h != IntPtr.Zero) CloseHandle(h); }
+                            } finally { if (handle != IntPtr.Zero) CloseHandle(handle); }
                         }
                     }
                     // Pids absent from this scan are forgotten, so a reused pid does not inherit
