@@ -96,19 +96,18 @@ internal class AppCatalog
                         string path = filename.ToString();
                         if (!path.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) continue;
 
-                        bool has_window = visible.Contains(process.Id);
+                        bool hasWindow = visible.Contains(process.Id);
                         Entry entry;
                         // Several processes can share one executable, so entries are keyed by path
                         // ignoring case and the app counts as visible if any of its instances owns
                         // a visible window.
                         if (apps.TryGetValue(path, out entry))
                         {
-                            entry.visible |= has_window;
+                            entry.visible |= hasWindow;
                         }
                         else
                         {
-                            string name = Path.GetFileNameWithoutExtension(path);
-                            apps[path] = new Entry { path = path, name = name, visible = has_window };
+                            apps[path] = new Entry { path = path, name = Path.GetFileNameWithoutExtension(path), visible = hasWindow };
                             // Caps the catalog at 1024 distinct executables so output stays
                             // bounded; later processes are never examined.
                             if (apps.Count >= 1024) break;
